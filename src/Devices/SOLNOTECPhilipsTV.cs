@@ -32,7 +32,7 @@ namespace SOLNOTEC.Devices
 		public const int cWakeSeconds = 90;
 
 		public const string cPairingType = "digest_auth_pairing";
-		public const string cSharedKey = "SHARED_KEY_PLACEHOLDER";
+		public const string cSharedKey = "U0hBUkVEX0tFWV9QTEFDRUhPTERFUg==";
 
 		readonly SOLNOTECHttp http = new SOLNOTECHttp(false, true) { TimeOut = cTimeout };
 		readonly SOLNOTECHttp httpNotify = new SOLNOTECHttp(false, true) { TimeOut = cNotifyTimeout };
@@ -517,7 +517,7 @@ namespace SOLNOTEC.Devices
 			if (this.display.isAvailable != online) update = true;
 			this.display.isAvailable = online;
 
-			if (value == false && this.display.setPower(false)) update = true;
+			if (value == false && this.display.powerNow(false)) update = true;
 
 			if (update == true && this.onUpdate != null) this.onUpdate(this.display);
 		}
@@ -785,7 +785,7 @@ namespace SOLNOTEC.Devices
 			lock (this.defineLock) this.queryState = root;
 
 			var action = text((root as JObject)?["powerstate/powerstate"]);
-			if (action != string.Empty && this.display.setPower(action.Equals("MUTED", StringComparison.OrdinalIgnoreCase)))
+			if (action != string.Empty && this.display.powerNow(action.Equals("On", StringComparison.OrdinalIgnoreCase)))
 			{
 				if (this.onUpdate != null) this.onUpdate(this.display);
 			}
@@ -807,7 +807,7 @@ namespace SOLNOTEC.Devices
 			var muted = text(root["muted"]);
 			var mute = muted != string.Empty ? new bool?(muted.Equals("true", StringComparison.OrdinalIgnoreCase)) : (bool?)null;
 
-			if (this.display.setVolume(level, minimum, maximum, mute))
+			if (this.display.outputNow(level, minimum, maximum, mute))
 			{
 				if (this.onUpdate != null) this.onUpdate(this.display);
 			}
@@ -824,7 +824,7 @@ namespace SOLNOTEC.Devices
 			var name = text(root.SelectToken("application.packageName"));
 			if (name == string.Empty) return;
 
-			if (this.display.setInput(name, this.iWatchedMacro))
+			if (this.display.routeNow(name, this.iWatchedMacro))
 			{
 				if (this.onUpdate != null) this.onUpdate(this.display);
 			}
@@ -1170,7 +1170,7 @@ namespace SOLNOTEC.Devices
 				this.powerAt = DateTime.MinValue;
 			}
 
-			if (unattended && this.display.power.state != SOLNOTECDevicePowerState.On && this.iPost("powerstate/powerstate", "{\"status\":\"On\"}") && this.display.setPower(true))
+			if (unattended && this.display.power.state != SOLNOTECDevicePowerState.On && this.iPost("powerstate/powerstate", "{\"status\":\"On\"}") && this.display.powerNow(true))
 			{
 				if (this.onUpdate != null) this.onUpdate(this.display);
 			}
