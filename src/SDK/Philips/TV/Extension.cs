@@ -299,11 +299,12 @@ namespace SOLNOTEC.SDK.Philips.TV {
 			);
 
 			// Keyed by authority so the linker tracks this link; the callback re-reads attributes,
-			// rebuilds keys and queues a save.
+			// rebuilds keys, links the TV client and queues a save.
 			linkInBackground(authority, () => {
 				onConsole?.Invoke("PasswordOrIP.onLink");
 				sdk.RetrieveAttributes();
 				sdk.build(customKeys(), customBgs());
+				api.Link(host, port, vals.username, vals.password, vals.otherKeys);
 				implementation.Update();
 				// maybe after a deferred delay...
 				nd.saveLater();
