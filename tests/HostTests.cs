@@ -78,7 +78,7 @@ namespace SOLNOTEC.Tests
 			Assert.False(available(e));
 			var pin = tv.Pin;
 			Assert.Null(apply(e, Host, pin));
-			Assert.True(tv.Paired);
+			Assert.NotNull(tv.PairedUser);
 			Assert.True(until(() => available(e)), "paired device becomes available");
 
 			var saved = e.ConfigurationController.LoadSavedValues();
@@ -107,7 +107,7 @@ namespace SOLNOTEC.Tests
 			var wrong = tv.Pin == "0000" ? "1111" : "0000";
 			var errors = apply(e, Host, wrong);
 			Assert.Contains(Extension.kPassword, errors.Keys);
-			Assert.False(tv.Paired);
+			Assert.Null(tv.PairedUser);
 			Assert.True(pinShown(e), "a new PIN is requested");
 		}
 
