@@ -2,10 +2,10 @@
  * Starts the TV extension as the controller would and drives it from typed commands.
  *
  *   dotnet run --project examples/Start -- [--host 127.0.0.1] [--port 1926] [--pin 1234]
- *       [--polling 30] [--inputs "Cable"] [--apps "Netflix;YouTube"] [--storage path]
+ *       [--polling 30] [--inputs "Cable"] [--apps "Netflix;YouTube"] [--key licence] [--storage path]
  *
  * Each setting may also come from the environment: TV_HOST, TV_PORT, TV_PIN, TV_POLLING,
- * TV_INPUTS, TV_APPS, START_STORAGE (default: a file in the temp folder, so saved pairing survives
+ * TV_INPUTS, TV_APPS, TV_LICENSE_KEY, START_STORAGE (default: a file in the temp folder, so saved pairing survives
  * a restart). START_DEBUG=1 turns the controller's init logger debug flag on.
  *
  * Commands: power on|off|toggle, volume up|down|<0..100>, mute, unmute, route tv|hdmiN|appN,
@@ -61,7 +61,8 @@ static class Program
 			[Extension.kPassword] = new DriverEntityValue(setting("pin", "TV_PIN", string.Empty)),
 			["POLL_pollingSeconds"] = new DriverEntityValue(setting("polling", "TV_POLLING", "30")),
 			[kInputName] = new DriverEntityValue(setting("inputs", "TV_INPUTS", string.Empty)),
-			[Extension.kMoreKeys] = new DriverEntityValue(setting("apps", "TV_APPS", "Netflix;YouTube"))
+			[Extension.kMoreKeys] = new DriverEntityValue(setting("apps", "TV_APPS", "Netflix;YouTube")),
+			[CPLLCSDKExtensionBase.kKeyLicense] = new DriverEntityValue(setting("key", "TV_LICENSE_KEY", string.Empty))
 		};
 		apply(extension, values);
 

@@ -82,7 +82,7 @@ namespace SupportExample
                 $"scaled {SOLNOTECModbus.scaled(r[5], SOLNOTECModbus.int16(r, 6))}, text \"{SOLNOTECModbus.text(r, 7, 4)}\"");
 
             // Past the device's registers: the device answers with an exception.
-            Console.WriteLine($"  register 200: {(modbus.ReadHolding(1, 200, 1) == null ? $"exception {modbus.lastException}" : "read")}");
+            Console.WriteLine($"  register 200: {(modbus.ReadHolding(1, 200, 1) == null ? $"{modbus.lastError} (exception {modbus.lastException})" : "read")}");
         }
     }
 }
