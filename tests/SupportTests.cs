@@ -80,5 +80,17 @@ namespace SOLNOTEC.Tests
 			Assert.True(until(() => !debug.isOn), "removing it turns debugging off");
 			Assert.Equal(new[] { true, false }, changes.ToArray());
 		}
+		[Fact]
+		public void HomeVersionIsReadFromTheVerReplyAndUnknownWithout()
+		{
+			Environment.SetEnvironmentVariable("CRESTRON_VER_REPLY", null);
+			Assert.Equal(string.Empty, SOLNOTECHomeVersion.version());
+			Assert.True(SOLNOTECHomeVersion.atLeast(9, 0, true));
+			Environment.SetEnvironmentVariable("CRESTRON_VER_REPLY", "CP4 Cntrl Eng [v2.8001.00052, #00000000] cp4 build 2.8001.52");
+			Assert.Equal("2.8001.52", SOLNOTECHomeVersion.version());
+			Assert.True(SOLNOTECHomeVersion.atLeast(2, 8001));
+			Assert.False(SOLNOTECHomeVersion.atLeast(2, 8002));
+			Assert.False(SOLNOTECHomeVersion.atLeast(3, 0, true));
+		}
 	}
 }
