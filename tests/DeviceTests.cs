@@ -2,15 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
-using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.BaseClass.EntityModel;
 using SOLNOTEC.BaseClass.EntityModel.AV;
 using SOLNOTEC.License;
 using SOLNOTEC.SDK.EntityModel.AV;
-using SOLNOTEC.SDK.Host;
 using SOLNOTEC.SDK.Philips.TV;
 using TVStandIn;
 using Xunit;
@@ -40,24 +37,11 @@ namespace SOLNOTEC.Tests
 		CPLLCSDKDeviceFlatPanelDisplay start()
 		{
 			e = new Extension(new DriverControllerCreationArgs { ControllerId = "test", StoragePath = storage }, new DriverImplementationResources());
-			var errors = e.ConfigurationController.ApplyConfigurationItemValues(DataDrivenConfigurationController.ApplyConfigurationAction.Apply, "UI_properties",
-				new Dictionary<string, DriverEntityValue?>
-				{
-					[CPLLCSDKExtensionBase.kHost] = new DriverEntityValue(Host),
-					[CPLLCSDKExtensionBase.kPort] = new DriverEntityValue("1926"),
-					["POLL_pollingSeconds"] = new DriverEntityValue("30"),
-					["kMoreKeyName"] = new DriverEntityValue("Cable"),
-					[Extension.kMoreKeys] = new DriverEntityValue("Netflix;YouTube")
-				});
-			Assert.Null(errors);
+			Assert.Null(HostTests.apply(e, Host));
 			return (CPLLCSDKDeviceFlatPanelDisplay)e.Presented;
 		}
 
-		static bool until(Func<bool> condition)
-		{
-			for (var i = 0; i < 100 && !condition(); i++) Thread.Sleep(100);
-			return condition();
-		}
+		static bool until(Func<bool> condition) => HostTests.until(condition, 100);
 
 		static Dictionary<string, SOLNOTECMediaDeviceActiveRoute> to(string source) =>
 			new Dictionary<string, SOLNOTECMediaDeviceActiveRoute> { [Connectors.AudioOut] = new SOLNOTECMediaDeviceActiveRoute { Video = source, Audio = source } };

@@ -40,7 +40,7 @@ namespace SOLNOTEC.Tests
 			return e;
 		}
 
-		static ConfigurationItemErrors apply(Extension e, string host, string pin = "")
+		internal static ConfigurationItemErrors apply(Extension e, string host, string pin = "")
 		{
 			return e.ConfigurationController.ApplyConfigurationItemValues(DataDrivenConfigurationController.ApplyConfigurationAction.Apply, "UI_properties",
 				new Dictionary<string, DriverEntityValue?>
@@ -54,9 +54,10 @@ namespace SOLNOTEC.Tests
 				});
 		}
 
-		static bool until(Func<bool> condition)
+		// Polls every 100 ms, up to tries times.
+		internal static bool until(Func<bool> condition, int tries = 150)
 		{
-			for (var i = 0; i < 150 && !condition(); i++) Thread.Sleep(100);
+			for (var i = 0; i < tries && !condition(); i++) Thread.Sleep(100);
 			return condition();
 		}
 

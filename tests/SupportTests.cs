@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using ModbusStandIn;
 using SOLNOTEC.License;
 using SOLNOTEC.Support;
@@ -12,11 +11,7 @@ namespace SOLNOTEC.Tests
 {
 	public class SupportTests
 	{
-		static bool until(Func<bool> condition)
-		{
-			for (var i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
-			return condition();
-		}
+		static bool until(Func<bool> condition) => HostTests.until(condition, 50);
 
 		[Fact]
 		public void ModbusMasterReadsAndWritesOverTcpAndRtuInUdp()
@@ -80,6 +75,7 @@ namespace SOLNOTEC.Tests
 			Assert.True(until(() => !debug.isOn), "removing it turns debugging off");
 			Assert.Equal(new[] { true, false }, changes.ToArray());
 		}
+
 		[Fact]
 		public void HomeVersionIsReadFromTheVerReplyAndUnknownWithout()
 		{

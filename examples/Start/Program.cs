@@ -2,11 +2,12 @@
  * Starts the TV extension as the controller would and drives it from typed commands.
  *
  *   dotnet run --project examples/Start -- [--host 127.0.0.1] [--port 1926] [--pin 1234]
- *       [--polling 30] [--inputs "Cable"] [--apps "Netflix;YouTube"] [--key licence] [--storage path]
+ *       [--polling 30] [--inputs "Cable"] [--apps "Netflix;YouTube"] [--key licence]
+ *       [--storage path]
  *
  * Each setting may also come from the environment: TV_HOST, TV_PORT, TV_PIN, TV_POLLING,
- * TV_INPUTS, TV_APPS, TV_LICENSE_KEY, START_STORAGE (default: a file in the temp folder, so saved pairing survives
- * a restart). START_DEBUG=1 turns the controller's init logger debug flag on.
+ * TV_INPUTS, TV_APPS, TV_LICENSE_KEY, START_STORAGE (default: a file in the temp folder, so saved
+ * pairing survives a restart). START_DEBUG=1 turns the controller's init logger debug flag on.
  *
  * Commands: power on|off|toggle, volume up|down|<0..100>, mute, unmute, route tv|hdmiN|appN,
  * key <Name>, pin <digits>, quit. After each change the display's power, volume, mute, active

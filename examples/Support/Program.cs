@@ -26,23 +26,17 @@ namespace SupportExample
 
             using (var modbus = new SOLNOTECModbus())
             {
-                if (!modbus.Connect(host, tcpPort))
+                foreach (bool udp in new[] { false, true })
                 {
-                    Console.WriteLine($"TCP connect failed: {modbus.lastError}");
-                    return 1;
+                    if (!(udp ? modbus.ConnectUdp(host, udpPort) : modbus.Connect(host, tcpPort)))
+                    {
+                        Console.WriteLine($"{(udp ? "UDP" : "TCP")} connect failed: {modbus.lastError}");
+                        return 1;
+                    }
+                    Console.WriteLine(udp ? "Modbus RTU over UDP" : "Modbus TCP");
+                    Exercise(modbus, text);
+                    modbus.Disconnect();
                 }
-                Console.WriteLine("Modbus TCP");
-                Exercise(modbus, text);
-                modbus.Disconnect();
-
-                if (!modbus.ConnectUdp(host, udpPort))
-                {
-                    Console.WriteLine($"UDP connect failed: {modbus.lastError}");
-                    return 1;
-                }
-                Console.WriteLine("Modbus RTU over UDP");
-                Exercise(modbus, text);
-                modbus.Disconnect();
             }
 
             byte[] plain = Encoding.UTF8.GetBytes(text);
