@@ -1,9 +1,10 @@
 /*
- * Runs the TV stand-in until Ctrl+C. TV_ADDRESS (default 127.0.0.1), TV_HTTP_PORT (1925),
+ * Runs the TV stand-in until Ctrl+C or SIGTERM. TV_ADDRESS (default 127.0.0.1), TV_HTTP_PORT (1925),
  * TV_HTTPS_PORT (1926), TV_COUNTRY (AU, which needs PIN pairing) and TV_APPS
  * ("Name=package,...") choose where it listens and what it holds.
  */
 using System;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace TVStandIn
@@ -22,6 +23,7 @@ namespace TVStandIn
         setting("TV_COUNTRY", "AU"), setting("TV_APPS", "Netflix=com.netflix.ninja,YouTube=com.google.android.youtube.tv"));
       var stop = new ManualResetEventSlim();
       Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+      using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; stop.Set(); });
       tv.Start();
       stop.Wait();
       tv.Dispose();
