@@ -1,11 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using Crestron.DeviceDrivers.SDK;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.BaseClass.EntityModel;
 using SOLNOTEC.BaseClass.EntityModel.AV;
+using SOLNOTEC.Devices;
 using SOLNOTEC.License;
 using SOLNOTEC.SDK.EntityModel.AV;
 using SOLNOTEC.SDK.Philips.TV;
@@ -34,10 +41,10 @@ namespace SOLNOTEC.Tests
 			File.Delete(storage);
 		}
 
-		CPLLCSDKDeviceFlatPanelDisplay start()
+		CPLLCSDKDeviceFlatPanelDisplay start(string host = Host)
 		{
 			e = new Extension(new DriverControllerCreationArgs { ControllerId = "test", StoragePath = storage }, new DriverImplementationResources());
-			Assert.Null(HostTests.apply(e, Host));
+			Assert.Null(HostTests.apply(e, host));
 			return (CPLLCSDKDeviceFlatPanelDisplay)e.Presented;
 		}
 
@@ -70,6 +77,34 @@ namespace SOLNOTEC.Tests
 
 			d.request(c => c.mediaChannel.onUp(SOLNOTECCommandFunction.Press));
 			Assert.True(until(() => tv.Channel == 2 && tv.LastKey == "ChannelStepUp"));
+		}
+
+		// A TV on 127.0.0.5 that drops the first watch, then answers the power query after it with a server error.
+		[Fact]
+		public async Task AServerErrorAfterADroppedWatchIsRetriedUntilTheTvIsBack()
+		{
+			int powers = 0, watches = 0;
+			var builder = WebApplication.CreateBuilder();
+			builder.Logging.ClearProviders();
+			builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Parse("127.0.0.5"), SOLNOTECPhilipsTV.cHttpPort));
+			using var web = builder.Build();
+			web.Run(async c =>
+			{
+				var path = c.Request.Path.Value;
+				if (path.EndsWith("/system")) await c.Response.WriteAsync("{\"featuring\":{\"jsonfeaturelist\":{\"countryCode\":\"DE\"}},\"featuringDigest\":\"notifychange\"}");
+				else if (path.EndsWith("/notifychange") && Interlocked.Increment(ref watches) == 1) { await Task.Delay(1000); c.Response.StatusCode = 401; }
+				else if (path.EndsWith("/notifychange")) { await Task.Delay(1000); await c.Response.WriteAsync("{}"); }
+				else if (path.EndsWith("/powerstate/powerstate") && Interlocked.Increment(ref powers) == 2) c.Response.StatusCode = 500;
+				else if (path.EndsWith("/powerstate/powerstate")) await c.Response.WriteAsync("{\"powerstate/powerstate\":\"On\"}");
+				else c.Response.StatusCode = 404;
+			});
+			await web.StartAsync();
+
+			var d = start("127.0.0.5");
+			var tv = ((PhilipsDisplay)e.Device).tv;
+			Assert.True(until(() => tv.isReachable && d.power == SOLNOTECDevicePowerState.On));
+			Assert.True(until(() => !tv.isReachable && d.power == SOLNOTECDevicePowerState.Off), "the server error shows the TV offline");
+			Assert.True(HostTests.until(() => tv.isReachable && d.power == SOLNOTECDevicePowerState.On, 800), "a retry brings it back");
 		}
 
 		[Fact]

@@ -1082,7 +1082,7 @@ namespace SOLNOTEC.Devices
 
 			if (answered == true && failed == HttpOutcome.Refused) this.iSetUnpaired(); else this.iSetOnline(false);
 
-			if (answered == false) this.iRetryIn(cRetrySeconds);
+			if (answered == false || failed != HttpOutcome.Refused) this.iRetryIn(cRetrySeconds);
 		}
 
 		void iRewatch()
