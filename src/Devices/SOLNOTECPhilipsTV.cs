@@ -1080,9 +1080,7 @@ namespace SOLNOTEC.Devices
 				return;
 			}
 
-			if (answered == true && failed == HttpOutcome.Refused) this.iSetUnpaired(); else this.iSetOnline(false);
-
-			if (answered == false || failed != HttpOutcome.Refused) this.iRetryIn(cRetrySeconds);
+			if (answered == true && failed == HttpOutcome.Refused) this.iSetUnpaired(); else { this.iSetOnline(false); this.iRetryIn(cRetrySeconds); }
 		}
 
 		void iRewatch()
