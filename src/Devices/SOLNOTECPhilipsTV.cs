@@ -978,15 +978,15 @@ namespace SOLNOTEC.Devices
 				{
 					var watched = DateTime.UtcNow;
 					var answer = this.httpNotify.sendString("POST", this.pairingParameters + "notifychange", command, null, string.Empty);
-					var succeeded = this.httpNotify.Answered;
-					var answered = this.httpNotify.Succeeded;
+					var answered = this.httpNotify.Answered;
+					var succeeded = this.httpNotify.Succeeded;
 					var outcome = this.httpNotify.Outcome;
 					var ended = this.httpNotify.NoAnswerReason;
 					var spent = (DateTime.UtcNow - watched).TotalSeconds;
 
 					if (this.destroyed || generation != this.serial) continue;
 
-					if (succeeded && answered)
+					if (answered && succeeded)
 					{
 						tries = 0;
 
@@ -1007,7 +1007,7 @@ namespace SOLNOTEC.Devices
 						continue;
 					}
 
-					if (succeeded && outcome == HttpOutcome.Refused)
+					if (answered && outcome == HttpOutcome.Refused)
 					{
 						if (this.onConsole != null) this.onConsole("SOLNOTECPhilipsTV.iWatch DROPPED");
 
@@ -1016,7 +1016,7 @@ namespace SOLNOTEC.Devices
 						continue;
 					}
 
-					if (succeeded == false && spent >= cNotifyTimeout - 1)
+					if (answered == false && spent >= cNotifyTimeout - 1)
 					{
 						lock (this.defineLock)
 						{
@@ -1028,7 +1028,7 @@ namespace SOLNOTEC.Devices
 
 					if (++tries >= 2)
 					{
-						if (this.onConsole != null) this.onConsole("SOLNOTECPhilipsTV.iWatch FAILED " + (succeeded ? string.Format(CultureInfo.InvariantCulture, "no reply {0}", outcome) : "silence " + ended + " seconds") + " HTTPS not guaranteed");
+						if (this.onConsole != null) this.onConsole("SOLNOTECPhilipsTV.iWatch FAILED " + (answered ? string.Format(CultureInfo.InvariantCulture, "no reply {0}", outcome) : "silence " + ended + " seconds") + " HTTPS not guaranteed");
 
 						this.iAbortWatch(generation);
 						this.iPush(this.iReopen);
