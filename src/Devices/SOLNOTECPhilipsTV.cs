@@ -47,7 +47,7 @@ namespace SOLNOTEC.Devices
 
 		string deviceId = string.Empty;
 		string authKey = string.Empty;
-		string pairingParameters = string.Empty;
+		string baseUrl = string.Empty;
 		string pairingKeys;
 		string challenge = string.Empty;
 		string pin;
@@ -226,7 +226,7 @@ namespace SOLNOTEC.Devices
 
 					this.rejected = false;
 					this.ready = false;
-					this.pairingParameters = string.Empty;
+					this.baseUrl = string.Empty;
 
 					this.queryState = null;
 					this.queryPower = null;
@@ -418,7 +418,7 @@ namespace SOLNOTEC.Devices
 				this.isSecure = security || this.needsPairing || address.StartsWith("https:");
 				this.hasNotify = text(root["featuringDigest"]) != string.Empty && !text(root["featuringDigest"]).Equals("none", StringComparison.OrdinalIgnoreCase);
 
-				this.pairingParameters = this.isSecure ? string.Format(CultureInfo.InvariantCulture, "https://{0}:{1}/{2}/", this.host, this.port, api) : string.Format(CultureInfo.InvariantCulture, "http://{0}:{1}/{2}/", this.host, cHttpPort, api);
+				this.baseUrl = this.isSecure ? string.Format(CultureInfo.InvariantCulture, "https://{0}:{1}/{2}/", this.host, this.port, api) : string.Format(CultureInfo.InvariantCulture, "http://{0}:{1}/{2}/", this.host, cHttpPort, api);
 				this.pairingKeys = root["implemented_keys"] != null ? root["implemented_keys"].ToString(Formatting.None) : null;
 
 				this.systemName = text(root["name"]);
@@ -600,7 +600,7 @@ namespace SOLNOTEC.Devices
 		{
 			if (this.onConsole != null) this.onConsole("SOLNOTECPhilipsTV.requestPin " + deviceName);
 
-			if (this.destroyed || this.host == string.Empty || this.enabled == false || this.pairingParameters == string.Empty) return null;
+			if (this.destroyed || this.host == string.Empty || this.enabled == false || this.baseUrl == string.Empty) return null;
 
 			lock (this.defineLock)
 			{
@@ -615,7 +615,7 @@ namespace SOLNOTEC.Devices
 			int status;
 			try
 			{
-				answer = http.sendString("POST", this.pairingParameters + "pair/request", command, null, string.Empty);
+				answer = http.sendString("POST", this.baseUrl + "pair/request", command, null, string.Empty);
 				answered = http.Answered;
 				status = http.Status;
 			}
@@ -647,7 +647,7 @@ namespace SOLNOTEC.Devices
 		{
 			if (this.onConsole != null) this.onConsole("SOLNOTECPhilipsTV.authorizePin");
 
-			if (this.destroyed || this.enabled == false || this.pairingParameters == string.Empty) return null;
+			if (this.destroyed || this.enabled == false || this.baseUrl == string.Empty) return null;
 
 			string pending, first, browser;
 			lock (this.defineLock)
@@ -679,7 +679,7 @@ namespace SOLNOTEC.Devices
 			{
 				http.AddDigestAuthentication(browser, pending);
 
-				answer = http.sendString("POST", this.pairingParameters + "pair/grant", command, null, string.Empty);
+				answer = http.sendString("POST", this.baseUrl + "pair/grant", command, null, string.Empty);
 				answered = http.Answered;
 				status = http.Status;
 			}
@@ -977,7 +977,7 @@ namespace SOLNOTEC.Devices
 				try
 				{
 					var watched = DateTime.UtcNow;
-					var answer = this.httpNotify.sendString("POST", this.pairingParameters + "notifychange", command, null, string.Empty);
+					var answer = this.httpNotify.sendString("POST", this.baseUrl + "notifychange", command, null, string.Empty);
 					var answered = this.httpNotify.Answered;
 					var succeeded = this.httpNotify.Succeeded;
 					var outcome = this.httpNotify.Outcome;
@@ -1261,13 +1261,13 @@ namespace SOLNOTEC.Devices
 			answered = false;
 			status = HttpOutcome.Ok;
 
-			if (this.destroyed || this.pairingParameters == string.Empty) return null;
+			if (this.destroyed || this.baseUrl == string.Empty) return null;
 
 			string answer;
 			bool succeeded;
 			lock (this.httpLock)
 			{
-				answer = this.http.sendString("GET", this.pairingParameters + path, null, null, string.Empty);
+				answer = this.http.sendString("GET", this.baseUrl + path, null, null, string.Empty);
 				answered = this.http.Answered;
 				succeeded = answered && this.http.Succeeded;
 				status = this.http.Outcome;
@@ -1282,7 +1282,7 @@ namespace SOLNOTEC.Devices
 		{
 			if (this.onConsole != null) this.onConsole("SOLNOTECPhilipsTV.iPost " + path);
 
-			if (this.destroyed || this.pairingParameters == string.Empty || this.isPaired == false)
+			if (this.destroyed || this.baseUrl == string.Empty || this.isPaired == false)
 			{
 				if (this.onConsole != null) this.onConsole("SOLNOTECPhilipsTV.iPost " + path + " NOT PAIRED");
 
@@ -1293,7 +1293,7 @@ namespace SOLNOTEC.Devices
 			HttpOutcome status;
 			lock (this.httpLock)
 			{
-				this.http.sendString("POST", this.pairingParameters + path, command, null, string.Empty);
+				this.http.sendString("POST", this.baseUrl + path, command, null, string.Empty);
 				answered = this.http.Answered;
 				succeeded = this.http.Succeeded;
 				status = this.http.Outcome;
