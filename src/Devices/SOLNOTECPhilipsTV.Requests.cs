@@ -43,12 +43,12 @@ namespace SOLNOTEC.Devices
 
 		void iVolume(int level)
 		{
-			if (this.iPost("audio/volume", "{\"level\":" + level.ToString(CultureInfo.InvariantCulture) + "}")) this.iWritePower();
+			if (this.iPost("audio/volume", "{\"level\":" + level.ToString(CultureInfo.InvariantCulture) + "}")) this.iWriteVolume();
 		}
 
 		void iMute(bool on)
 		{
-			if (this.iPost("audio/volume", "{\"muted\":" + (on ? "true" : "false") + "}")) this.iWritePower();
+			if (this.iPost("audio/volume", "{\"muted\":" + (on ? "true" : "false") + "}")) this.iWriteVolume();
 		}
 
 		void iInput(string command)

@@ -53,7 +53,7 @@ namespace SOLNOTEC.Devices
 		string pin;
 
 		JToken queryState;
-		JToken queryPower;
+		JToken queryVolume;
 		JToken queryApps;
 
 		bool reachable;
@@ -229,7 +229,7 @@ namespace SOLNOTEC.Devices
 					this.baseUrl = string.Empty;
 
 					this.queryState = null;
-					this.queryPower = null;
+					this.queryVolume = null;
 					this.queryApps = null;
 
 					this.isReachable = false;
@@ -386,7 +386,7 @@ namespace SOLNOTEC.Devices
 			this.iSetOnline(true);
 
 			this.iWriteState(probe);
-			this.iWritePower();
+			this.iWriteVolume();
 			this.iWriteApp();
 			this.iWatchMacros();
 			if (this.mac == string.Empty) this.iQueryMac();
@@ -489,7 +489,7 @@ namespace SOLNOTEC.Devices
 			if (this.isReachable == false) this.iSetOnline(true);
 
 			this.iWriteState(root);
-			this.iWritePower();
+			this.iWriteVolume();
 			this.iWriteApp();
 
 			return true;
@@ -791,13 +791,13 @@ namespace SOLNOTEC.Devices
 			}
 		}
 
-		void iWritePower(JToken root)
+		void iWriteVolume(JToken root)
 		{
-			if (this.onConsole != null) this.onConsole("SOLNOTECPhilipsTV.iWritePower " + root?.ToString(Formatting.None));
+			if (this.onConsole != null) this.onConsole("SOLNOTECPhilipsTV.iWriteVolume " + root?.ToString(Formatting.None));
 
 			if (!(root is JObject)) return;
 
-			lock (this.defineLock) this.queryPower = root;
+			lock (this.defineLock) this.queryVolume = root;
 
 			int level, minimum, maximum;
 			if (!int.TryParse(text(root["level"]), NumberStyles.Integer, CultureInfo.InvariantCulture, out level)) level = -1;
@@ -830,14 +830,14 @@ namespace SOLNOTEC.Devices
 			}
 		}
 
-		bool iWritePower()
+		bool iWriteVolume()
 		{
-			if (this.onConsole != null) this.onConsole("SOLNOTECPhilipsTV.iWritePower");
+			if (this.onConsole != null) this.onConsole("SOLNOTECPhilipsTV.iWriteVolume");
 
 			var root = this.iQuery("audio/volume");
 			if (root == null) return false;
 
-			this.iWritePower(root);
+			this.iWriteVolume(root);
 
 			return true;
 		}
@@ -971,7 +971,7 @@ namespace SOLNOTEC.Devices
 					}
 
 					generation = this.serial;
-					command = "{\"state\":" + SOLNOTECPhilipsTV.iWatchParameter(this.queryState) + ",\"power\":" + SOLNOTECPhilipsTV.iWatchParameter(this.queryPower) + ",\"apps\":" + SOLNOTECPhilipsTV.iWatchParameter(this.queryApps) + "}";
+					command = "{\"state\":" + SOLNOTECPhilipsTV.iWatchParameter(this.queryState) + ",\"power\":" + SOLNOTECPhilipsTV.iWatchParameter(this.queryVolume) + ",\"apps\":" + SOLNOTECPhilipsTV.iWatchParameter(this.queryApps) + "}";
 				}
 
 				try
@@ -999,7 +999,7 @@ namespace SOLNOTEC.Devices
 							}
 
 							if (change["powerstate/powerstate"] != null) this.iWriteState(change["powerstate/powerstate"]);
-							if (change["audio/volume"] != null) this.iWritePower(change["audio/volume"]);
+							if (change["audio/volume"] != null) this.iWriteVolume(change["audio/volume"]);
 							if (change["activities/current"] != null) this.iWriteApp(change["activities/current"]);
 						}
 
@@ -1192,7 +1192,7 @@ namespace SOLNOTEC.Devices
 		{
 			if (this.onConsole != null) this.onConsole("SOLNOTECPhilipsTV.refreshVolume");
 
-			this.iPush(() => this.iWritePower());
+			this.iPush(() => this.iWriteVolume());
 		}
 
 		public void watchInput(string uri)
