@@ -205,23 +205,23 @@ namespace SOLNOTEC.Devices
         tvSDK.refreshVolume();
     }
     /// <summary>
-    /// Finds the configured app whose ACTIVITY_NAME, as returned by gain, equals current. It makes
-    /// that app the active route. Returns true only when the route actually changed, and false when
-    /// it already matched or no app matched.
+    /// Finds the configured app whose ACTIVITY_NAME, as returned by findMacro, equals current. It
+    /// makes that app the active route. Returns true only when the route actually changed, and false
+    /// when it already matched or no app matched.
     /// </summary>
-    internal bool routeNow(string current, Func<string, JObject> gain)
+    internal bool routeNow(string current, Func<string, JObject> findMacro)
     {
       onConsole?.Invoke($"routeNow(current:{current})");
       KeyValuePair<string, string>[] local;
-      // Takes a snapshot so gain, a caller-supplied lookup, runs without holding the lock.
+      // Takes a snapshot so findMacro, a caller-supplied lookup, runs without holding the lock.
       lock (padlock)
         local = apps.ToArray();
 
       foreach (var kvp in local)
       {
-        var app = gain(kvp.Value);
-        // Skips apps for which gain returns null. The first match in dictionary enumeration order
-        // is used.
+        var app = findMacro(kvp.Value);
+        // Skips apps for which findMacro returns null. The first match in dictionary enumeration
+        // order is used.
         if (app == null || SOLNOTECPhilipsTV.text(app.SelectToken("ACTIVITY_NAME")) != current)
           continue;
         lock (padlock)

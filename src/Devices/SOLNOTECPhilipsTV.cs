@@ -824,7 +824,7 @@ namespace SOLNOTEC.Devices
 			var name = text(root.SelectToken("application.packageName"));
 			if (name == string.Empty) return;
 
-			if (this.display.routeNow(name, this.iWatchedMacro))
+			if (this.display.routeNow(name, this.iFindMacro))
 			{
 				if (this.onUpdate != null) this.onUpdate(this.display);
 			}
@@ -916,11 +916,11 @@ namespace SOLNOTEC.Devices
 			lock (this.defineLock) return new Dictionary<string, JObject>(this.macros, StringComparer.OrdinalIgnoreCase);
 		}
 
-		JObject iWatchedMacro(string uri)
+		JObject iFindMacro(string name)
 		{
-			if (this.onConsole != null) this.onConsole("SOLNOTECPhilipsTV.iWatchedMacro " + uri);
+			if (this.onConsole != null) this.onConsole("SOLNOTECPhilipsTV.iFindMacro " + name);
 
-			var key = PhilipsDisplay.letters(uri);
+			var key = PhilipsDisplay.letters(name);
 
 			lock (this.defineLock)
 			{
