@@ -607,7 +607,7 @@ namespace SOLNOTEC.Devices
 				if (this.deviceId == string.Empty) this.deviceId = iDeviceId();
 			}
 
-			var command = "{\"scope\":[0,1,2,9,10],\"pairing_type\":\"" + cPairingType + "\"" + (this.pairingKeys != null ? ",\"implemented_keys\":" + this.pairingKeys : string.Empty) + ",\"device\":" + this.iPermit(deviceName) + "}";
+			var command = "{\"scope\":[0,1,2,9,10],\"pairing_type\":\"" + cPairingType + "\"" + (this.pairingKeys != null ? ",\"implemented_keys\":" + this.pairingKeys : string.Empty) + ",\"device\":" + this.iDevice(deviceName) + "}";
 
 			var http = new SOLNOTECHttp(false, true) { TimeOut = cTimeout, onConsole = this.onConsole };
 			string answer;
@@ -649,12 +649,12 @@ namespace SOLNOTEC.Devices
 
 			if (this.destroyed || this.enabled == false || this.baseUrl == string.Empty) return null;
 
-			string pending, first, browser;
+			string pending, challenge, deviceId;
 			lock (this.defineLock)
 			{
 				pending = this.pin;
-				first = this.challenge;
-				browser = this.deviceId;
+				challenge = this.challenge;
+				deviceId = this.deviceId;
 			}
 
 			if (pending == null)
@@ -670,14 +670,14 @@ namespace SOLNOTEC.Devices
 			bool answered;
 			int status;
 			long number;
-			timestamp = long.TryParse(first, NumberStyles.Integer, CultureInfo.InvariantCulture, out number) ? first : JsonConvert.ToString(first);
+			timestamp = long.TryParse(challenge, NumberStyles.Integer, CultureInfo.InvariantCulture, out number) ? challenge : JsonConvert.ToString(challenge);
 
-			var command = "{\"auth_AppId\":\"1\",\"auth_timestamp\":" + timestamp + ",\"auth_signature\":" + JsonConvert.ToString(SOLNOTECPhilipsTV.signature(first, pin)) + ",\"pin\":" + JsonConvert.ToString(pin) + ",\"device\":" + this.iPermit(deviceName) + "}";
+			var command = "{\"auth_AppId\":\"1\",\"auth_timestamp\":" + timestamp + ",\"auth_signature\":" + JsonConvert.ToString(SOLNOTECPhilipsTV.signature(challenge, pin)) + ",\"pin\":" + JsonConvert.ToString(pin) + ",\"device\":" + this.iDevice(deviceName) + "}";
 
 			var http = new SOLNOTECHttp(false, true) { TimeOut = cTimeout, onConsole = this.onConsole };
 			try
 			{
-				http.AddDigestAuthentication(browser, pending);
+				http.AddDigestAuthentication(deviceId, pending);
 
 				answer = http.sendString("POST", this.baseUrl + "pair/grant", command, null, string.Empty);
 				answered = http.Answered;
@@ -710,7 +710,7 @@ namespace SOLNOTEC.Devices
 
 			this.iSetCredentials();
 
-			if (this.onPaired != null) this.onPaired(browser, pending);
+			if (this.onPaired != null) this.onPaired(deviceId, pending);
 
 			this.iResume();
 
@@ -722,9 +722,9 @@ namespace SOLNOTEC.Devices
 			return Convert.ToBase64String(CPLLCSHA1.hmac(Convert.FromBase64String(SOLNOTECPhilipsTV.cSharedKey), Encoding.UTF8.GetBytes(timestamp + pin)));
 		}
 
-		string iPermit(string name)
+		string iDevice(string name)
 		{
-			if (this.onConsole != null) this.onConsole("SOLNOTECPhilipsTV.iPermit " + name);
+			if (this.onConsole != null) this.onConsole("SOLNOTECPhilipsTV.iDevice " + name);
 
 			var device = JsonConvert.ToString(string.IsNullOrWhiteSpace(name) ? "Apple TV" : name.Trim());
 
@@ -784,8 +784,8 @@ namespace SOLNOTEC.Devices
 
 			lock (this.defineLock) this.queryState = root;
 
-			var action = text((root as JObject)?["powerstate/powerstate"]);
-			if (action != string.Empty && this.display.powerNow(action.Equals("On", StringComparison.OrdinalIgnoreCase)))
+			var state = text((root as JObject)?["powerstate/powerstate"]);
+			if (state != string.Empty && this.display.powerNow(state.Equals("On", StringComparison.OrdinalIgnoreCase)))
 			{
 				if (this.onUpdate != null) this.onUpdate(this.display);
 			}
@@ -880,12 +880,12 @@ namespace SOLNOTEC.Devices
 		{
 			if (this.onConsole != null) this.onConsole("SOLNOTECPhilipsTV.iQueryMac");
 
-			var head = this.iQuery("nettvapps/device/properties") as JArray;
-			if (head == null) return;
+			var interfaces = this.iQuery("nettvapps/device/properties") as JArray;
+			if (interfaces == null) return;
 
-			var cable = string.Empty;
+			var chosen = string.Empty;
 
-			foreach (var item in head)
+			foreach (var item in interfaces)
 			{
 				var entry = item as JObject;
 				if (entry == null) continue;
@@ -894,19 +894,19 @@ namespace SOLNOTEC.Devices
 				if (found == string.Empty) continue;
 				if (SOLNOTECUdp.parseMac(found) == null) continue;
 
-				if (cable == string.Empty) cable = found;
+				if (chosen == string.Empty) chosen = found;
 				if (text(entry["ipaddress"]) == this.host)
 				{
-					cable = found;
+					chosen = found;
 					break;
 				}
 			}
 
-			if (cable == string.Empty) return;
+			if (chosen == string.Empty) return;
 
-			lock (this.defineLock) this.mac = cable;
+			lock (this.defineLock) this.mac = chosen;
 
-			if (this.onMac != null) this.onMac(cable);
+			if (this.onMac != null) this.onMac(chosen);
 		}
 
 		public Dictionary<string, JObject> apps()
