@@ -315,10 +315,7 @@ namespace SOLNOTEC.Devices
     private void mediaPlaybackBuild()
     {
       onConsole?.Invoke($"mediaPlaybackBuild()");
-      // The local variable shadows the playback property. Both refer to the same new object once
-      // it is stored at 249.
-      var playback = new SOLNOTECMediaPlayback();
-      Capabilities.mediaPlayback = playback;
+      Capabilities.mediaPlayback = new SOLNOTECMediaPlayback();
       playback.status = SOLNOTECMediaPlaybackPlaybackStatus.Stop;
       playback.contentInfo = new SOLNOTECMediaPlaybackContentInfo();
       playback.hasStatus = false;
@@ -386,7 +383,7 @@ namespace SOLNOTEC.Devices
     /// Rebuilds every node, connector and available route from scratch. The only carry-overs are
     /// the audio-out node's Entity and any existing activeRoutes. It runs under padlock from build.
     /// </summary>
-    private void mediaBuild(IList<string> tv, IList<string> tvap)
+    private void mediaBuild(IList<string> inputNames, IList<string> appNames)
     {
       onConsole?.Invoke($"mediaBuild()");
       var any = new List<SOLNOTECMediaDeviceContentAttribute>
@@ -400,10 +397,10 @@ namespace SOLNOTEC.Devices
       for (var i = 0; i <= cHdmi; ++i)
       {
         var identifier = i == 0 ? "tv" : hdmiId(i);
-        // A missing, null or blank name falls back to a default. With tv = ["", "Cable"], index 0
-        // is labelled "Android TV", hdmi1 "Cable", and hdmi2 to hdmi4 "HDMI2" to "HDMI4".
+        // A missing, null or blank name falls back to a default. With inputNames = ["", "Cable"],
+        // index 0 is labelled "Android TV", hdmi1 "Cable", and hdmi2 to hdmi4 "HDMI2" to "HDMI4".
         // SlotLabel always uses the default.
-        var given = tv != null && tv.Count > i ? (tv[i] ?? string.Empty).Trim() : string.Empty;
+        var given = inputNames != null && inputNames.Count > i ? (inputNames[i] ?? string.Empty).Trim() : string.Empty;
         var label = given.Length > 0 ? given : (i == 0 ? "Android TV" : $"HDMI{i}");
         videoSources.Add(identifier);
         nodes[identifier] = new SOLNOTECMediaDeviceNode
@@ -428,7 +425,7 @@ namespace SOLNOTEC.Devices
       var index = 0;
       // Blank names are skipped without using a number. ["Netflix", " ", "YouTube"] gives app1 =
       // Netflix and app2 = YouTube. Apps get nodes but no connectors.
-      foreach (var name in tvap ?? new List<string>())
+      foreach (var name in appNames ?? new List<string>())
       {
         if (string.IsNullOrWhiteSpace(name))
           continue;
