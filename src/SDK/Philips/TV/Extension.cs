@@ -35,7 +35,7 @@ namespace SOLNOTEC.SDK.Philips.TV {
 		/// Last host/port authority handed to the linker; empty until PasswordOrIP first gets past
 		/// its restore check.
 		/// </summary>
-		private string lastKeyvalue = string.Empty;
+		private string lastAuthority = string.Empty;
 		/// <summary>
 		/// Volatile because it is read in onNotPaired, which the API client invokes, while Dispose
 		/// sets it.
@@ -191,9 +191,9 @@ namespace SOLNOTEC.SDK.Philips.TV {
 		/// </summary>
 		private List<string> customKeys() {
 			onConsole?.Invoke("customKeys");
-			return Enumerable.Range(0, 5).Select(i => kMoreRead(i)).ToList();
+			return Enumerable.Range(0, 5).Select(i => customKey(i)).ToList();
 		}
-		private List<string> customBgs() {
+		private List<string> customApps() {
 			onConsole?.Invoke("customBgs");
 			// Splits on commas and semicolons and keeps the text after the first '|' when present.
 			// For example, "A|x;B;C|" gives ["x", "B"], because "C|" leaves an empty string that
@@ -219,7 +219,7 @@ namespace SOLNOTEC.SDK.Philips.TV {
 				// apply, skips the later ones.
 				if (eDict.Count == 0) {
 					api.pollingSeconds = nd.getPollingSeconds(null);
-					sdk.build(customKeys(), customBgs());
+					sdk.build(customKeys(), customApps());
 					PasswordOrIP();
 				}
 
@@ -266,9 +266,9 @@ namespace SOLNOTEC.SDK.Philips.TV {
 			authority = string.Format("PasswordOrIP.authority", host, port);
 
 			// An empty host or an unchanged authority does nothing.
-			if (host == string.Empty || authority == lastKeyvalue) { return; }
+			if (host == string.Empty || authority == lastAuthority) { return; }
 
-			// Returns before lastKeyvalue is recorded, so the link is attempted again on a later
+			// Returns before lastAuthority is recorded, so the link is attempted again on a later
 			// apply once saved values are restored.
 			if (!nd.isRestored) {
 				onConsole?.Invoke("PasswordOrIP.isRestored");
@@ -277,7 +277,7 @@ namespace SOLNOTEC.SDK.Philips.TV {
 
 			// if the new IP address is different than the previous: clear the password...
 			string
-			oldIP = lastKeyvalue == string.Empty ? string.Empty : lastKeyvalue.Substring(0, lastKeyvalue.LastIndexOf(':'));
+			oldIP = lastAuthority == string.Empty ? string.Empty : lastAuthority.Substring(0, lastAuthority.LastIndexOf(':'));
 			// Only a previously linked, different host counts as a change; the first link and a
 			// port-only change keep saved values.
 			bool
@@ -290,7 +290,7 @@ namespace SOLNOTEC.SDK.Philips.TV {
 				nd.storeSaved(kSavedOtherKeys, string.Empty, ConfigurationController);
 			}
 
-			lastKeyvalue = authority;
+			lastAuthority = authority;
 			(string username, string password, string otherKeys)
 			vals = (
 				username  : reset ? string.Empty : (nd.getSaved<string>(kSavedUsername, string.Empty) ?? string.Empty),
@@ -303,7 +303,7 @@ namespace SOLNOTEC.SDK.Philips.TV {
 			linkInBackground(authority, () => {
 				onConsole?.Invoke("PasswordOrIP.onLink");
 				sdk.RetrieveAttributes();
-				sdk.build(customKeys(), customBgs());
+				sdk.build(customKeys(), customApps());
 				api.Link(host, port, vals.username, vals.password, vals.otherKeys);
 				implementation.Update();
 				// maybe after a deferred delay...
@@ -402,7 +402,7 @@ namespace SOLNOTEC.SDK.Philips.TV {
 		/// <summary>
 		/// Returns a trimmed value, or empty when the field is unset.
 		/// </summary>
-		private string kMoreRead(int i) {
+		private string customKey(int i) {
 			return (nd.getString(kMoreKeyName(i)) ?? string.Empty).Trim();
 		}
 
