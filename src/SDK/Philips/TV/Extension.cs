@@ -55,7 +55,7 @@ namespace SOLNOTEC.SDK.Philips.TV {
 				api = sdk.tv;
 				api.setConsole(isTesting ? toConsole : null);
 				api.onException = onException;
-				api.onError = onStatusOut;
+				api.onError = onApiError;
 
 				api.onAdd = onAdd;
 				api.onUpdate = onUpdate;
@@ -131,7 +131,7 @@ namespace SOLNOTEC.SDK.Philips.TV {
 				promptPolling = false,
 				isTcp = true,
 				defHost = string.Empty,
-				defPort = 1926,
+				defPort = SOLNOTECPhilipsTV.cPort,
 				hasLogin = false
 			};
 		}
@@ -163,7 +163,7 @@ namespace SOLNOTEC.SDK.Philips.TV {
 			// indexes 1 to 4 sharing a formatted one.
 			nd.addString(kMoreKeys, "SOLNOTEC.SDK.Philips.TV.Extension.kMoreKeys.label", "SOLNOTEC.SDK.Philips.TV.Extension.kMoreKeys.description", "SOLNOTEC.SDK.Philips.TV.Extension.kMoreKeys.default", false, false);
 			nd.addString(kMoreKeyName(0), "SOLNOTEC.SDK.Philips.TV.Extension.kMoreKeyName.label.0", "SOLNOTEC.SDK.Philips.TV.Extension.kMoreKeyName.description.0", string.Empty, false, false);
-			for (int i = 1; i <= 4; i++) {
+			for (int i = 1; i <= PhilipsDisplay.cHdmi; i++) {
 				nd.addString(kMoreKeyName(i), string.Format("SOLNOTEC.SDK.Philips.TV.Extension.kMoreKeyName.label", i), string.Format("SOLNOTEC.SDK.Philips.TV.Extension.kMoreKeyName.description", i, i), string.Empty, false, false);
 			}
 
@@ -191,7 +191,7 @@ namespace SOLNOTEC.SDK.Philips.TV {
 		/// </summary>
 		private List<string> customKeys() {
 			onConsole?.Invoke("customKeys");
-			return Enumerable.Range(0, 5).Select(i => customKey(i)).ToList();
+			return Enumerable.Range(0, PhilipsDisplay.cHdmi + 1).Select(i => customKey(i)).ToList();
 		}
 		private List<string> customApps() {
 			onConsole?.Invoke("customBgs");
@@ -201,7 +201,7 @@ namespace SOLNOTEC.SDK.Philips.TV {
 			return (nd.getString(kMoreKeys) ?? string.Empty).Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(p => (p.IndexOf('|') == -1) ? p : p.Substring(p.IndexOf('|') + 1)).Where(p => p != string.Empty).ToList();
 		}
 		protected override ConfigurationItemErrors ApplyConfigurationItems(
-			Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction action,
+			DataDrivenConfigurationController.ApplyConfigurationAction action,
 			string stepId,
 			IDictionary<string, DriverEntityValue?> values) {
 
@@ -235,8 +235,8 @@ namespace SOLNOTEC.SDK.Philips.TV {
 				}
 
 			}
-			catch (Exception eX) {
-				onException("ApplyConfigurationItems.eX", eX);
+			catch (Exception ex) {
+				onException("ApplyConfigurationItems.eX", ex);
 			}
 
 			return handleApplyConfigurationItemsReturn();
@@ -258,12 +258,9 @@ namespace SOLNOTEC.SDK.Philips.TV {
 
 			onConsole?.Invoke("PasswordOrIP");
 
-			string
-			host = (nd.getString(kHost) ?? string.Empty).Trim();
-			int
-			port = (int)nd.getLong(kPort);
-			string
-			authority = string.Format("PasswordOrIP.authority", host, port);
+			string host = (nd.getString(kHost) ?? string.Empty).Trim();
+			int port = (int)nd.getLong(kPort);
+			string authority = string.Format("PasswordOrIP.authority", host, port);
 
 			// An empty host or an unchanged authority does nothing.
 			if (host == string.Empty || authority == lastAuthority) { return; }
@@ -276,12 +273,10 @@ namespace SOLNOTEC.SDK.Philips.TV {
 			}
 
 			// if the new IP address is different than the previous: clear the password...
-			string
-			oldIP = lastAuthority == string.Empty ? string.Empty : lastAuthority.Substring(0, lastAuthority.LastIndexOf(':'));
+			string oldIP = lastAuthority == string.Empty ? string.Empty : lastAuthority.Substring(0, lastAuthority.LastIndexOf(':'));
 			// Only a previously linked, different host counts as a change; the first link and a
 			// port-only change keep saved values.
-			bool
-			reset = oldIP != string.Empty && oldIP != host;
+			bool reset = oldIP != string.Empty && oldIP != host;
 			if (reset) {
 				onConsole?.Invoke("PasswordOrIP.reset" + oldIP + "PasswordOrIP.host" + host + "'");
 				nd.storeSaved(kSavedUsername, string.Empty, ConfigurationController);
@@ -291,8 +286,7 @@ namespace SOLNOTEC.SDK.Philips.TV {
 			}
 
 			lastAuthority = authority;
-			(string username, string password, string otherKeys)
-			vals = (
+			(string username, string password, string otherKeys) vals = (
 				username  : reset ? string.Empty : (nd.getSaved<string>(kSavedUsername, string.Empty) ?? string.Empty),
 				password  : reset ? string.Empty : (nd.getSaved<string>(kSavedPassword, string.Empty) ?? string.Empty),
 				otherKeys : reset ? string.Empty : (nd.getSaved<string>(kSavedOtherKeys, string.Empty) ?? string.Empty)
@@ -318,14 +312,12 @@ namespace SOLNOTEC.SDK.Philips.TV {
 		/// </summary>
 		private void Pair() {
 			onConsole?.Invoke("Pair");
-			string
-			comparePin = (nd.getString(kPassword) ?? string.Empty).Trim();
+			string comparePin = (nd.getString(kPassword) ?? string.Empty).Trim();
 
 			// An empty PIN or one equal to the saved token means nothing new to check.
 			if (comparePin == string.Empty || comparePin == (nd.getSaved<string>(kSavedToken, string.Empty) ?? string.Empty)) { return; }
 
-			string
-			host = (nd.getString(kHost) ?? string.Empty).Trim();
+			string host = (nd.getString(kHost) ?? string.Empty).Trim();
 			// Pairs only when the API already points at the configured host, still needs pairing
 			// and is reachable.
 			if (
@@ -351,7 +343,7 @@ namespace SOLNOTEC.SDK.Philips.TV {
 
 			// The accepted PIN becomes the saved token, which the check above uses to skip it on
 			// later passes.
-			if (isAuthorized == true) { // boolean
+			if (isAuthorized == true) {
 				nd.storeSaved(kSavedToken, comparePin, ConfigurationController);
 				return;
 			}
@@ -382,7 +374,7 @@ namespace SOLNOTEC.SDK.Philips.TV {
 			nd.storeSaved(kSavedPassword, password, ConfigurationController);
 		}
 
-		private void onStatusOut(string message) { // err
+		private void onApiError(string message) {
 			onErrorLog(message);
 		}
 		private void onAdd(SOLNOTECBaseDevice device) {
