@@ -39,10 +39,10 @@ namespace SOLNOTEC.SDK.Host {
 		/// Created in the constructor before onConsole is pointed at logDebug, so logger() and
 		/// logDebug both depend on that order.
 		/// </summary>
-		private SOLNOTECDebugSwitch debugSwitch;
-		internal SOLNOTECDebugSwitch debugSwitch_() { return debugSwitch; }
-		internal void debugSwitch_(SOLNOTECDebugSwitch value) { debugSwitch = value; }
-		internal SOLNOTECLogger logger() { return debugSwitch_().Logger; }
+		private SOLNOTECDebugSwitch debugSwitch_;
+		internal SOLNOTECDebugSwitch debugSwitch() { return debugSwitch_; }
+		internal void debugSwitch(SOLNOTECDebugSwitch value) { debugSwitch_ = value; }
+		internal SOLNOTECLogger logger() { return debugSwitch().Logger; }
 		private bool isLicenseManager_;
 		public bool isLicenseManager { get { return isLicenseManager_; } }
 		private void setLicenseManager(bool value) { isLicenseManager_ = value; }
@@ -103,9 +103,9 @@ namespace SOLNOTEC.SDK.Host {
 				Settings = settings;
 				_module = module;
 				setNativePools(nativePools(args));
-				debugSwitch_(new SOLNOTECDebugSwitch(Assembly.GetExecutingAssembly(), module, CPLLCIO.isTesting()));
+				debugSwitch(new SOLNOTECDebugSwitch(Assembly.GetExecutingAssembly(), module, CPLLCIO.isTesting()));
 				onConsole = logDebug;
-				isTesting = debugSwitch_().isOn;
+				isTesting = debugSwitch().isOn;
 				Settings.isTesting = isTesting;
 				// Drops the property UI entries when the settings declare no UI.
 				if (!Settings.hasUi) { removePropertiesUI(); }
@@ -127,7 +127,7 @@ namespace SOLNOTEC.SDK.Host {
 			licenseKey()?.Dispose();
 
 			// If we are presenting the debugging, then dispose of one we created.
-			debugSwitch_()?.Dispose();
+			debugSwitch()?.Dispose();
 
 			// If we started a stopwatch, stop it...
 			nd?.stopSavedLater();
@@ -154,25 +154,25 @@ namespace SOLNOTEC.SDK.Host {
 
 		protected void establishDebugging() {
 			onConsole?.Invoke("SOLNOTEC.SDK.Host.CPLLCSDKExtension.establishDebugging");
-			debugSwitch_().onException = onException;
-			debugSwitch_().onConsole = isTesting ? toConsole : null;
+			debugSwitch().onException = onException;
+			debugSwitch().onConsole = isTesting ? toConsole : null;
 			// The incoming flag is overwritten with the switch's current state. isTesting,
 			// Settings, the switch console, the nd console and the subclass hook then all follow
 			// that one value.
-			debugSwitch_().onChanged = isOn => {
-				isOn = debugSwitch_().isOn;
+			debugSwitch().onChanged = isOn => {
+				isOn = debugSwitch().isOn;
 				isTesting = isOn;
 				Settings.isTesting = isOn;
-				debugSwitch_().onConsole = isOn ? toConsole : null;
+				debugSwitch().onConsole = isOn ? toConsole : null;
 				onConsole?.Invoke(string.Format("SOLNOTEC.SDK.Host.CPLLCSDKExtension.onChanged", isOn, nd != null));
 				if(nd != null) { nd.onConsole = isOn ? toConsole : null; }
 				debuggingChanged(isOn);
 			};
 			// Debug also counts as on when the platform's init logger reports DebugEnabled; a
 			// missing Resources or logger yields false.
-			debugSwitch_().alsoOn = () => { return Resources?.InitLogger?.DebugEnabled ?? false; };
+			debugSwitch().alsoOn = () => { return Resources?.InitLogger?.DebugEnabled ?? false; };
 			// Start is called only after every callback above is assigned.
-			debugSwitch_().Start();
+			debugSwitch().Start();
 		}
 
 		/// <summary>
@@ -330,24 +330,24 @@ namespace SOLNOTEC.SDK.Host {
 
 		protected bool isLinkStep(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId) {
 			onConsole?.Invoke(string.Format("SOLNOTEC.SDK.Host.CPLLCSDKExtension.isLinkStep", action, stepId));
-			return HOST_isStep(action, stepId, "SOLNOTEC.SDK.Host.CPLLCSDKExtension.isLinkStep");
+			return isStep(action, stepId, "SOLNOTEC.SDK.Host.CPLLCSDKExtension.isLinkStep");
 		}
 
 		protected bool isTcpStep(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId) {
 			onConsole?.Invoke(string.Format("SOLNOTEC.SDK.Host.CPLLCSDKExtension.isTcpStep", action, stepId));
-			return HOST_isStep(action, stepId, "SOLNOTEC.SDK.Host.CPLLCSDKExtension.isTcpStep");
+			return isStep(action, stepId, "SOLNOTEC.SDK.Host.CPLLCSDKExtension.isTcpStep");
 		}
 
 		protected bool isSerialStep(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId) {
 			onConsole?.Invoke(string.Format("SOLNOTEC.SDK.Host.CPLLCSDKExtension.isSerialStep", action, stepId));
-			return HOST_isStep(action, stepId, "SOLNOTEC.SDK.Host.CPLLCSDKExtension.isSerialStep");
+			return isStep(action, stepId, "SOLNOTEC.SDK.Host.CPLLCSDKExtension.isSerialStep");
 		}
 
 		/// <summary>
 		/// True for every Apply, but for Update only when the step ID matches. For example, an
 		/// Update whose step ID is the TCP step makes isTcpStep true and isLinkStep false.
 		/// </summary>
-		private static bool HOST_isStep(
+		private static bool isStep(
 			DataDrivenConfigurationController.ApplyConfigurationAction action,
 			string stepId, string step) {
 			return
@@ -413,7 +413,7 @@ namespace SOLNOTEC.SDK.Host {
 			if (isApplyingConfigurationItems && linker.isRetrying) {
 				// Keys are collected first and removed afterwards, because removing from a
 				// Dictionary inside its own foreach throws InvalidOperationException.
-				var list = new System.Collections.Generic.List<string>();
+				var list = new List<string>();
 				foreach (var kvp in eDict) {
 					if (kvp.Value == "SOLNOTEC.SDK.Host.CPLLCSDKExtension.retry") {
 						list.Add(kvp.Key);
@@ -460,7 +460,7 @@ namespace SOLNOTEC.SDK.Host {
 		/// Sends console text into the debug switch log; relies on debugSwitch already existing,
 		/// which the constructor ensures before assigning this.
 		/// </summary>
-		private void logDebug(string message) { debugSwitch_().Log(message); }
+		private void logDebug(string message) { debugSwitch().Log(message); }
 
 	}
 }
