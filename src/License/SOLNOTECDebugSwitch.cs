@@ -24,12 +24,12 @@ namespace SOLNOTEC.License
     /// </summary>
     public Func<bool> alsoOn;          
 
-    private bool isSwitchingOn;       
+    private bool switchedOn;       
     private Assembly assembly;
     private string library;
     private bool atStart;
-    private SOLNOTECFileFlag atLatch;          
-    private SOLNOTECFileFlag oldLatch;          
+    private SOLNOTECFileFlag assemblyFlag;          
+    private SOLNOTECFileFlag stemFlag;          
     private SOLNOTECPolling poller;
     /// <summary>
     /// Last value seen from alsoOn. Only a change from it triggers DebugChanged.
@@ -41,8 +41,8 @@ namespace SOLNOTEC.License
     public SOLNOTECLogger Logger { get { return logger; } private set { logger = value; } }
 
     private string version = "5.0.0.0";
-    private object debugLock = new object(); // 디버그 상태 보호 락
-    public bool isOn { get { return isSwitchingOn; } private set { isSwitchingOn = value; } }
+    private object debugLock = new object(); // guards the debug state
+    public bool isOn { get { return switchedOn; } private set { switchedOn = value; } }
     public string driverVersion { get { return version; } private set { version = value; } }
 
     public SOLNOTECDebugSwitch(Assembly assembly, string module, bool atStart)
@@ -60,8 +60,8 @@ namespace SOLNOTEC.License
       onConsole?.Invoke($"Dispose()");
       isDisposed = true;
       poller?.Dispose();
-      atLatch?.Dispose();
-      oldLatch?.Dispose();
+      assemblyFlag?.Dispose();
+      stemFlag?.Dispose();
       Logger?.Stop();
     }
 
@@ -76,14 +76,14 @@ namespace SOLNOTEC.License
         CrestronConsole.PrintLine($"{library} License module v{driverVersion}");
       // One flag is named after the assembly and the other after the shared stem. Either one being
       // set turns debugging on.
-      atLatch = new SOLNOTECFileFlag(SOLNOTECLicenseFiles.cDirectory, name);
-      oldLatch = new SOLNOTECFileFlag(SOLNOTECLicenseFiles.cDirectory, SOLNOTECLicenseFiles.cStem);
+      assemblyFlag = new SOLNOTECFileFlag(SOLNOTECLicenseFiles.cDirectory, name);
+      stemFlag = new SOLNOTECFileFlag(SOLNOTECLicenseFiles.cDirectory, SOLNOTECLicenseFiles.cStem);
 
-      SOLNOTECFileFlag[] flags = new SOLNOTECFileFlag[] { atLatch, oldLatch };
+      SOLNOTECFileFlag[] flags = new SOLNOTECFileFlag[] { assemblyFlag, stemFlag };
       foreach (var f in flags)
       {
         f.onException = (r, e) => Exception(r, e);
-        f.onChanged = OnDisplayChanged;
+        f.onChanged = OnFlagChanged;
         f.Start();
       }
 
@@ -133,7 +133,7 @@ namespace SOLNOTEC.License
       lock (debugLock)
       {
         // atStart is part of the OR, so a switch created with atStart true can never turn off.
-        on = atStart || pollResult || (atLatch?.isSet ?? false) || (oldLatch?.isSet ?? false);
+        on = atStart || pollResult || (assemblyFlag?.isSet ?? false) || (stemFlag?.isSet ?? false);
         if (on == isOn)
           return;
         CrestronConsole.PrintLine($"{library} License module v{driverVersion} debugging {(on ? "enabled" : "disabled")}");
@@ -157,7 +157,7 @@ namespace SOLNOTEC.License
       onException?.Invoke(comment, e);  
     }
 
-    private void OnDisplayChanged(bool on)
+    private void OnFlagChanged(bool on)
     {
       DebugChanged();
     }
