@@ -178,8 +178,7 @@ namespace SOLNOTEC.Support
                     onConsole?.Invoke(am.rd(1435392653) + lastError);
                     return false;
                 }
-                SOLNOTECUdp udp = null;
-                udp = new SOLNOTECUdp(address.ToString(), devicePort, false, false, false, false);
+                var udp = new SOLNOTECUdp(address.ToString(), devicePort, false, false, false, false);
                 udp.localPort = 0;
                 udp.traceRx = false;
                 udp.onConsole = s => onConsole?.Invoke(s);
@@ -579,31 +578,30 @@ namespace SOLNOTEC.Support
         }
 
         /// <summary>
-        /// r is a reply PDU and q the request PDU; an exception reply matches on function code
-        /// alone, reads match on the expected byte count, and writes must echo request bytes 1-4
-        /// (address and value or quantity).
+        /// An exception reply matches on function code alone, reads match on the expected byte
+        /// count, and writes must echo request bytes 1-4 (address and value or quantity).
         /// </summary>
-        static bool MatchesRequest(byte[] r, byte[] q)
+        static bool MatchesRequest(byte[] reply, byte[] request)
         {
-            if (q == null || r.Length < 2)
+            if (request == null || reply.Length < 2)
                 return false;
-            if (r[0] == (byte)(q[0] | 0x80))
+            if (reply[0] == (byte)(request[0] | 0x80))
                 return true;
-            if (r[0] != q[0])
+            if (reply[0] != request[0])
                 return false;
             // Quantity from request bytes 3-4; 10 coils expect byte count 2, and 3 registers
             // expect 6.
-            int quantity = q[3] << 8 | q[4];
-            switch (q[0])
+            int quantity = request[3] << 8 | request[4];
+            switch (request[0])
             {
                 case 1:
                 case 2:
-                    return r[1] == (quantity + 7) / 8;
+                    return reply[1] == (quantity + 7) / 8;
                 case 3:
                 case 4:
-                    return r[1] == quantity * 2;
+                    return reply[1] == quantity * 2;
                 default:
-                    return r.Length >= 5 && r[1] == q[1] && r[2] == q[2] && r[3] == q[3] && r[4] == q[4];
+                    return reply.Length >= 5 && reply[1] == request[1] && reply[2] == request[2] && reply[3] == request[3] && reply[4] == request[4];
             }
         }
 
